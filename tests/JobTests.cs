@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using GalsaNia.JobSystem.Example;
+using Xunit;
+
+namespace GalsaNia.JobSystem.Tests
+{
+	//=================================================================================
+	public class JobTests
+	{
+		//=================================================================================
+		[Fact]
+		public void RunsPhasesInAscendingOrderAndTasksInTheOrderAddedThenCompletesOnce()
+		{
+			List<string> ran = new List<string>();
+			Job job = new Job();
+			job.AddTask(2, () => ran.Add("2a"));
+			job.AddTask(0, () => ran.Add("0a"));
+			job.AddTask(2, () => ran.Add("2b"));
+			job.AddTask(0, () => ran.Add("0b"));
+			job.Completed += () => ran.Add("completed");
+
+			job.Init();
+			job.Execute();
+
+			Assert.Equal(new[] { "0a", "0b", "2a", "2b", "completed" }, ran);
+			Assert.True(job.IsDone);
+		}
+
+
+		//=================================================================================
+		[Fact]
+		public void InitExecuteAndAddTaskThrowInTheWrongState()
+		{
+			Job job = new Job();
+			Exception addWhileRunning = null;
+			job.AddTask(0, () => addWhileRunning = Record.Exception(() => job.AddTask(1, () => { })));
+
+			Assert.Throws<Exception>(() => job.Execute());
+			job.Init();
+			Assert.Throws<Exception>(() => job.Init());
+			job.Execute();
+
+			Assert.NotNull(addWhileRunning);
+			Assert.Throws<Exception>(() => job.Execute());
+		}
+
+
+		//=================================================================================
+		[Fact]
+		public void JobSystemRunsBackgroundJobsOnThePoolAndMainThreadJobsInTheTick()
+		{
+			FrameLoop loop = new FrameLoop();
+			JobSystem jobSystem = new JobSystem(loop, loop);
+			bool onPool = false;
+			Job background = jobSystem.CreateBackgroundThreadJob<Job>("background");
+			background.AddTask(0, () => onPool = Thread.CurrentThread.IsThreadPoolThread);
+			Job main = jobSystem.CreateMainThreadJob<Job>("main");
+			main.AddTask(0, () => { });
+
+			Assert.Equal(new IJob[] { background }, jobSystem.TodoJobs);
+			loop.Tick(0.016f);
+
+			Assert.True(main.IsDone);
+			Assert.Empty(jobSystem.TodoJobs);
+			Assert.True(SpinWait.SpinUntil(() => background.IsDone, 10000));
+			Assert.True(onPool);
+		}
+	}
+}
