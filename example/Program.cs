@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -8,8 +9,9 @@ namespace GalsaNia.JobSystem.Example
 	//=================================================================================
 	/// <summary>
 	/// Plays the game that uses the library: a JobSystem on a FrameLoop, a background job that
-	/// counts the words of a text, a main-thread job, an AsyncOp that waits on the background job,
-	/// and a CompositeAsyncOp over all three, ticked until all are done.
+	/// counts the words of a text and shows them one a frame in a coroutine, a main-thread job, an
+	/// AsyncOp that waits on the background job, and a CompositeAsyncOp over all three, ticked
+	/// until all are done.
 	/// </summary>
 	public static class Program
 	{
@@ -36,6 +38,7 @@ namespace GalsaNia.JobSystem.Example
 				Print("background phase 0: " + words.Length + " words");
 			});
 			background.AddTask(1, () => Print("background phase 1: 'the' counted " + counts["the"] + " times"));
+			background.AddCoroutineTask(0, () => ShowCounts(counts));
 			background.Completed += () => Print("background completed");
 
 			Job main = jobSystem.CreateMainThreadJob<Job>("show title");
@@ -71,6 +74,17 @@ namespace GalsaNia.JobSystem.Example
 			Print("background: Progress " + background.Progress + ", IsDone " + background.IsDone);
 			Print("main: Progress " + main.Progress + ", IsDone " + main.IsDone);
 			Print("all: Progress " + all.Progress + ", IsDone " + all.IsDone);
+		}
+
+
+		//=================================================================================
+		private static IEnumerator ShowCounts(Dictionary<string, int> counts)
+		{
+			foreach(KeyValuePair<string, int> count in counts)
+			{
+				Print("background coroutine: '" + count.Key + "' " + count.Value);
+				yield return null;
+			}
 		}
 
 

@@ -84,12 +84,20 @@ namespace GalsaNia.JobSystem
 			
 			State = JobState.Runnig;
 			ExecuteJob();
-			// Done is set after ExecuteJob even if it called SetCoroutine, so the CoroutinePending
-			// state is overwritten here.
+			// A job that called SetCoroutine is left for the job system, which may already have
+			// started its coroutine; CoroutineWorker finishes it.
+			if(State == JobState.Runnig)
+				Finish();
+		}
+        
+        
+		//=================================================================================
+		private void Finish()
+		{
 			State = JobState.Done;
 			
-			// Completed fires on whichever thread ran Execute, which may be a thread-pool thread
-			// for background jobs.
+			// Completed fires on whichever thread finished the job, which may be a thread-pool
+			// thread for background jobs.
 			if(Completed != null)
 				Completed();
 		}
@@ -132,6 +140,7 @@ namespace GalsaNia.JobSystem
 				
 			State = JobState.CoroutineDone;
 			yield return null;
+			Finish();
 		}
         
 		//=================================================================================

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
 using GalsaNia.JobSystem.Example;
@@ -66,6 +67,46 @@ namespace GalsaNia.JobSystem.Tests
 			Assert.Empty(jobSystem.TodoJobs);
 			Assert.True(SpinWait.SpinUntil(() => background.IsDone, 10000));
 			Assert.True(onPool);
+		}
+
+
+		//=================================================================================
+		[Fact]
+		public void CoroutineTasksRunAfterTheTasksInAscendingPhasesThenTheJobCompletesOnce()
+		{
+			FrameLoop loop = new FrameLoop();
+			JobSystem jobSystem = new JobSystem(loop, loop);
+			List<string> mainRan = new List<string>();
+			List<string> backgroundRan = new List<string>();
+			Job main = AddTasks(jobSystem.CreateMainThreadJob<Job>("main"), mainRan);
+			Job background = AddTasks(jobSystem.CreateBackgroundThreadJob<Job>("background"), backgroundRan);
+
+			Assert.True(SpinWait.SpinUntil(() => { loop.Tick(0.016f); return main.IsDone && background.IsDone; }, 10000));
+			loop.Tick(0.016f);
+
+			string[] expected = { "task", "1a", "1b", "3a", "3b", "completed" };
+			Assert.Equal(expected, mainRan);
+			Assert.Equal(expected, backgroundRan);
+		}
+
+
+		//=================================================================================
+		private static Job AddTasks(Job job, List<string> ran)
+		{
+			job.AddCoroutineTask(3, () => Steps("3", ran));
+			job.AddTask(0, () => ran.Add("task"));
+			job.AddCoroutineTask(1, () => Steps("1", ran));
+			job.Completed += () => ran.Add("completed");
+			return job;
+		}
+
+
+		//=================================================================================
+		private static IEnumerator Steps(string phase, List<string> ran)
+		{
+			ran.Add(phase + "a");
+			yield return null;
+			ran.Add(phase + "b");
 		}
 	}
 }
