@@ -95,6 +95,7 @@ namespace GalsaNia.JobSystem
 		private void Finish()
 		{
 			State = JobState.Done;
+			_progress = 1f;
 			
 			// Completed fires on whichever thread finished the job, which may be a thread-pool
 			// thread for background jobs.
@@ -261,13 +262,13 @@ namespace GalsaNia.JobSystem
 		/// <summary>
 		/// Each call returns a fresh list filtered by state, only over background jobs.
 		/// </summary>
-		public IEnumerable<IJob> TodoJobs { get { return _backgroundThreadJobs.FindAll(job => job.State == JobState.Pending); } }
+		public IEnumerable<IJob> TodoJobs { get { lock(_backgroundThreadJobs) return _backgroundThreadJobs.FindAll(job => job.State == JobState.Pending); } }
 
 
-		public IEnumerable<IJob> PendingJobs { get { return _backgroundThreadJobs.FindAll(job => job.State == JobState.Enqueued); } }
+		public IEnumerable<IJob> PendingJobs { get { lock(_backgroundThreadJobs) return _backgroundThreadJobs.FindAll(job => job.State == JobState.Enqueued); } }
 
 
-		public IEnumerable<IJob> ActiveJobs { get { return _backgroundThreadJobs.FindAll(job => job.State == JobState.Runnig); } }
+		public IEnumerable<IJob> ActiveJobs { get { lock(_backgroundThreadJobs) return _backgroundThreadJobs.FindAll(job => job.State == JobState.Runnig); } }
 
         
 		private List<IJob> _backgroundThreadJobs = new List<IJob>();
@@ -288,8 +289,7 @@ namespace GalsaNia.JobSystem
 		//=================================================================================
 		public T CreateBackgroundThreadJob<T>(string name) where T : IJob, new()
 		{
-			// The lock guards against concurrent creation; OnUpdate iterates the list without
-			// taking it.
+			// The lock guards against concurrent creation; OnUpdate takes it to copy the list.
 			lock(_backgroundThreadJobs)
 			{
 				T job = new T();
@@ -319,12 +319,15 @@ namespace GalsaNia.JobSystem
 		{
 			_sw.Start();
 
-            foreach(IJob job in _backgroundThreadJobs)
+            foreach(IJob job in CopyJobsNotDone(_backgroundThreadJobs))
             {
                 switch(job.State)
                 {
                     case JobState.Pending:
                     {
+                        // A job that may not execute stays Pending until it may.
+                        if(!job.MayExecute)
+                            break;
                         job.Init();
                         // Init runs here before queuing so the job is Enqueued and will not be
                         // picked up again on the next tick.
@@ -344,12 +347,15 @@ namespace GalsaNia.JobSystem
             
             
             
-            foreach(IJob job in _mainThreadJobs)
+            foreach(IJob job in CopyJobsNotDone(_mainThreadJobs))
             {
                 switch(job.State)
                 {
                     case JobState.Pending:
                     {
+                        // A job that may not execute stays Pending until it may.
+                        if(!job.MayExecute)
+                            break;
                         job.Init();
                         // Main thread jobs run synchronously within the update, which is why the
                         // time check below exists.
@@ -375,6 +381,19 @@ namespace GalsaNia.JobSystem
 
 			// Reset stops and zeroes the stopwatch so each update measures only its own time.
 			_sw.Reset();
+		}
+        
+        
+		//=================================================================================
+		private static IJob[] CopyJobsNotDone(List<IJob> jobs)
+		{
+			// OnUpdate walks a copy, so a job may be created from any thread, or by a job during
+			// the update; done jobs are dropped from the list.
+			lock(jobs)
+			{
+				jobs.RemoveAll(job => job.State == JobState.Done);
+				return jobs.ToArray();
+			}
 		}
         
         

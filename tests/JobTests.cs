@@ -91,6 +91,52 @@ namespace GalsaNia.JobSystem.Tests
 
 
 		//=================================================================================
+		[Fact]
+		public void JobsCreatedDuringTheUpdateRunOnALaterTick()
+		{
+			FrameLoop loop = new FrameLoop();
+			JobSystem jobSystem = new JobSystem(loop, loop);
+			Job nextMain = null;
+			Job nextBackground = null;
+			jobSystem.CreateMainThreadJob<Job>("main").AddTask(0, () => nextMain = jobSystem.CreateMainThreadJob<Job>("next main"));
+			jobSystem.CreateBackgroundThreadJob<Job>("background").AddCoroutineTask(0, () => CreateJob(jobSystem, job => nextBackground = job));
+
+			Assert.True(SpinWait.SpinUntil(() => { loop.Tick(0.016f); return nextMain != null && nextMain.IsDone && nextBackground != null && nextBackground.IsDone; }, 10000));
+		}
+
+
+		//=================================================================================
+		[Fact]
+		public void JobSystemLeavesAJobPendingWhileItMayNotExecute()
+		{
+			FrameLoop loop = new FrameLoop();
+			JobSystem jobSystem = new JobSystem(loop, loop);
+			Job background = jobSystem.CreateBackgroundThreadJob<Job>("background");
+			background.MayExecute = false;
+			Job main = jobSystem.CreateMainThreadJob<Job>("main");
+			main.MayExecute = false;
+
+			loop.Tick(0.016f);
+			Assert.Equal(new IJob[] { background }, jobSystem.TodoJobs);
+			Assert.Equal(JobState.Pending, main.State);
+
+			background.MayExecute = true;
+			main.MayExecute = true;
+			loop.Tick(0.016f);
+			Assert.True(main.IsDone);
+			Assert.True(SpinWait.SpinUntil(() => background.IsDone, 10000));
+		}
+
+
+		//=================================================================================
+		private static IEnumerator CreateJob(JobSystem jobSystem, Action<Job> created)
+		{
+			created(jobSystem.CreateBackgroundThreadJob<Job>("next background"));
+			yield return null;
+		}
+
+
+		//=================================================================================
 		private static Job AddTasks(Job job, List<string> ran)
 		{
 			job.AddCoroutineTask(3, () => Steps("3", ran));
