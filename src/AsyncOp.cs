@@ -44,8 +44,8 @@ namespace  GalsaNia.JobSystem
 			while(_jobs.Count > 0)
 			{
 				_jobs.Dequeue().Invoke();
-				// Example: with 4 jobs, after the first one finishes Progress is 1 - 3/4 = 0.75 -
-				// 0.5 = 0.25, reaching 1.0 after the last.
+				// Example: with 4 jobs, after the first one finishes Progress is 1 - 3/4 = 0.25,
+				// reaching 1.0 after the last.
 				Progress = 1.0f - _jobs.Count / (float)cnt;
 			}
 		}
