@@ -197,8 +197,7 @@ namespace GalsaNia.JobSystem
             {
 			    while(jp.Tasks.Count > 0)
                 { 
-                    Action task = jp.Tasks.Dequeue();
-				    task();
+				    jp.Tasks.Dequeue().Invoke();
                 }
             }
 
@@ -220,8 +219,7 @@ namespace GalsaNia.JobSystem
                 // Tasks are dequeued as they run, so each runs once and a job cannot be replayed.
                 while(cjp.Tasks.Count > 0)
                 {
-                    Func<IEnumerator> ctask = cjp.Tasks.Dequeue();
-				    yield return ctask();
+				    yield return cjp.Tasks.Dequeue().Invoke();
                 }
             }
 
